@@ -1,0 +1,24 @@
+using System;
+
+namespace WebSocketSharp.Bandwidth
+{
+    internal class NetworkTrafic
+    {
+        internal long NetworkSpeedTicks { get; private set; }
+        internal long TickCount { get; private set; }
+        internal long BytesSend { get; private set; }
+        /// <summary>
+        /// Set when the entry is made, that is when the block ends. NetworkMonitor ages entries out
+        /// of the window by this time.
+        /// </summary>
+        internal DateTime CreationTime { get; private set; } = DateTime.Now;
+
+        internal NetworkTrafic(MonitorBlock block, long pBytesSend)
+        {
+            // Both values copy milliseconds even though the property names say ticks.
+            NetworkSpeedTicks = block.NetworkSpeedElapsedMiliSeconds;
+            TickCount = block.ElapsedMiliSeconds;
+            BytesSend = pBytesSend;
+        }
+    }
+}
