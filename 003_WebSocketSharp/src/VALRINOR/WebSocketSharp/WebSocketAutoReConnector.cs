@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Threading;
+using WebSocketSharp;
 
 namespace VALRINOR.WebSocketSharp
 {
@@ -17,12 +18,10 @@ namespace VALRINOR.WebSocketSharp
         /// 尝试连接的间隔,默认:333ms
         /// </summary>
         private TimeSpan reTrySpan = new TimeSpan(0, 0, 0, 0, 333);
-        /// <summary>
-        /// The maxReTryTime and reTrySpan arguments are not stored, so the fields keep their
-        /// defaults: unlimited retries and 333 ms between attempts.
-        /// </summary>
         public WebSocketAutoReConnector(ref WebSocket socket, int maxReTryTime, TimeSpan reTrySpan)
         {
+            this.maxReTryTime = maxReTryTime;
+            this.reTrySpan = reTrySpan;
             // With a null socket no handlers are attached, so Start does nothing until a worker
             // runs and later socket events are never observed.
             if (socket == null)
@@ -122,11 +121,9 @@ namespace VALRINOR.WebSocketSharp
             int currentTryTime = 0;
             int spanTime = (int)Math.Round(reTrySpan.TotalMilliseconds);
             //断开状态,并且不是要求关闭
-            while (socket.ReadyState != VALRINOR.WebSocketSharp.WebSocketState.Open && serverSocketAutoConnectBW.CancellationPending == false)
+            while (socket.ReadyState != WebSocketState.Open && serverSocketAutoConnectBW.CancellationPending == false)
             {
                 Console.ForegroundColor = ConsoleColor.DarkYellow;
-                // With maxReTryTime at int.MaxValue, currentTryTime cannot exceed it, so this
-                // branch never runs.
                 if (currentTryTime > maxReTryTime)
                 {
                     Console.WriteLine(string.Format("Websocket自动重连组件:\r\n超过最大连接次数限制.不再尝试(第{0}次)...{1}", ++currentTryTime, socket.Url));

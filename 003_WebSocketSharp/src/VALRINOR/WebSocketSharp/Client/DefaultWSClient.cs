@@ -2,6 +2,7 @@ using System;
 using Zenbetor.FastJSON;
 using VALRINOR.WebSocketSharp;
 using System.Threading;
+using WebSocketSharp;
 
 namespace VALRINOR.WebSocketSharp.Client
 {
