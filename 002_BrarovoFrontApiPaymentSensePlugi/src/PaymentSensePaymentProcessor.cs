@@ -11,6 +11,7 @@ using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.PaymentSensePlugin.Properties;
 using Brarovo.Front.Api.UI;
+using static Brarovo.Front.Api.PaymentSensePlugin.PaymentSensePlugin;
 
 namespace Brarovo.Front.Api.PaymentSensePlugin
 {
