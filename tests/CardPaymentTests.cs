@@ -60,9 +60,13 @@ namespace Tests
         }
 
         [Fact]
-        public void PayFailsWhenTheServerIsUnreachableOrThePdqIdIsEmpty()
+        public void PayFailsWhenTheServerIsEmptyOrUnreachableOrThePdqIdIsEmpty()
         {
             var processor = new PaymentSensePaymentProcessor();
+            Settings.Default["server"] = "";
+            var empty = Assert.Throws<PaymentActionFailedException>(() => processor.Pay(3m, order, null, Guid.NewGuid(), null, null, pos, pos, null, null));
+            Assert.Equal("Unable to contact PaymentSense Server: Check URL.", empty.Message);
+
             string url = "ws://127.0.0.1:" + Helpers.FreePort() + "/ps";
             Settings.Default["server"] = url;
             var unreachable = Assert.Throws<PaymentActionFailedException>(() => processor.Pay(3m, order, null, Guid.NewGuid(), null, null, pos, pos, null, null));

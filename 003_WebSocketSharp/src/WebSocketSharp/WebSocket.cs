@@ -79,11 +79,11 @@ namespace WebSocketSharp
 
         public WebSocket(string url)
         {
-            Url = new Uri(url);
-            if (Url.Scheme != "ws" && Url.Scheme != "wss")
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || (uri.Scheme != "ws" && uri.Scheme != "wss"))
             {
-                throw new ArgumentException("The scheme must be ws or wss: " + url, nameof(url));
+                throw new ArgumentException("The URL must be an absolute ws or wss URL: " + url, nameof(url));
             }
+            Url = uri;
         }
 
         public Uri Url { get; }
