@@ -75,7 +75,7 @@ namespace PosExample
             switch (words[0] + "/" + words.Length)
             {
                 case "tables/2":
-                    var tables = terminal.TableList(words[1])["result"]["tables"].ToObject<string[]>();
+                    var tables = Answer(terminal.TableList(words[1]))["result"]["tables"].ToObject<string[]>();
                     foreach (string table in tables)
                     {
                         listedTables[table.Split(' ')[0]] = table;
@@ -83,7 +83,7 @@ namespace PosExample
                     Console.WriteLine("  tables: " + (tables.Length == 0 ? "none" : string.Join(", ", tables)));
                     break;
                 case "lock/3":
-                    var locked = terminal.TableLock(Table(words[1]), words[2])["result"];
+                    var locked = Answer(terminal.TableLock(Table(words[1]), words[2]))["result"];
                     Console.WriteLine((bool)locked["confirmed"] ? "  locked, due " + Pence((int)locked["amount"]) : "  not locked");
                     break;
                 case "pay/4":
@@ -93,7 +93,7 @@ namespace PosExample
                     Thread.Sleep(1500);
                     break;
                 case "receipt/2":
-                    foreach (var receiptLine in terminal.Receipt(Table(words[1]), null)["result"]["receiptLines"])
+                    foreach (var receiptLine in Answer(terminal.Receipt(Table(words[1]), null))["result"]["receiptLines"])
                     {
                         Console.WriteLine("  | " + receiptLine["value"]);
                     }
@@ -118,6 +118,9 @@ namespace PosExample
 
         /// <summary>The table as the last table list named it ("5 (101)"), as the terminal sends it back.</summary>
         private static string Table(string table) => listedTables.TryGetValue(table, out string listed) ? listed : table;
+
+        /// <summary>The terminal's answer; a request that got none ends the command with "no answer".</summary>
+        private static JObject Answer(JObject answer) => answer ?? throw new TimeoutException("no answer");
 
         private static string Pence(int pence) => (pence / 100m).ToString("0.00");
 
