@@ -127,13 +127,14 @@ namespace Tests
     {
         public int A;
         public int B;
+        public int Delay;
         public string Api = "add";
         public override string GetApiName() => Api;
     }
 
     public class DefaultWSClientTests
     {
-        /// <summary>Answers "add" requests with the sum and leaves others unanswered.</summary>
+        /// <summary>Answers "add" requests with the sum, after their delay, and leaves others unanswered.</summary>
         private class Rpc : WebSocketBehavior
         {
             protected override void OnMessage(ServerMessageEventArgs e)
@@ -142,7 +143,7 @@ namespace Tests
                 if ((string)request["ApiName"] == "add")
                 {
                     var body = new JObject { ["Sum"] = (int)request["Body"]["A"] + (int)request["Body"]["B"] };
-                    Send(new JObject { ["RequestId"] = request["RequestId"], ["Body"] = body }.ToString());
+                    Task.Delay((int)request["Body"]["Delay"]).ContinueWith(t => Send(new JObject { ["RequestId"] = request["RequestId"], ["Body"] = body }.ToString()));
                 }
             }
         }
@@ -167,8 +168,22 @@ namespace Tests
                 Assert.True(unanswered.IsError);
                 Assert.NotEmpty(unanswered.ErrMsg);
 
+                // A reply that comes after its request timed out is not taken for the next one's.
+                Assert.True(client.Execute(new AddRequest { A = 1, Delay = 3500 }).IsError);
+                System.Threading.Thread.Sleep(1000);
+                Assert.Equal(42, client.Execute(new AddRequest { A = 2, B = 40 }).Sum);
+
+                // Requests executed at once each get their own reply.
+                var first = Task.Run(() => client.Execute(new AddRequest { A = 1, Delay = 500 }));
+                System.Threading.Thread.Sleep(100);
+                Assert.Equal(2, client.Execute(new AddRequest { A = 2 }).Sum);
+                Assert.Equal(1, first.Result.Sum);
+
                 server.Stop();
                 Assert.Throws<NotImplementedException>(() => client.Execute(new AddRequest()));
+
+                WebSocket socket = new WebSocket("ws://127.0.0.1:" + port + "/rpc");
+                new DefaultWSClient(ref socket).Dispose();
             }
             finally
             {
@@ -226,6 +241,16 @@ namespace Tests
             Assert.InRange(attempts, 2, 3);
             Assert.NotEqual(WebSocketState.Open, ws.ReadyState);
             reConnector.Dispose();
+
+            // Disposed while it retries, it tries no more.
+            var endless = new WebSocketAutoReConnector(ref ws, 1000, TimeSpan.FromMilliseconds(50));
+            endless.Start();
+            Assert.True(Helpers.Until(() => attempts > afterGivingUp));
+            endless.Dispose();
+            System.Threading.Thread.Sleep(200);
+            int afterDisposing = attempts;
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal(afterDisposing, attempts);
         }
     }
 }

@@ -69,6 +69,8 @@ namespace VALRINOR.WebSocketSharp
             {
                 socket.OnOpen -= socket_OnOpen;
                 socket.OnClose -= socket_OnClose;
+                // A retry loop still running stops at its next check.
+                serverSocketAutoConnectBW.CancelAsync();
             }
             if (serverSocketAutoConnectBW != null)
             {

@@ -141,11 +141,12 @@ namespace VALRINOR.WebSocketSharp.Client
         public DefaultWSClient(ref WebSocket socket, Action<DefaultWSClient> onReady, bool syncInit = false)
         {
             Console.WriteLine("DefaultWSClient初始化");
-            // This constructor does not subscribe to OnOpen or OnClose itself, so OnLostConnect
-            // never fires for a socket passed in here.
+            // Like the url constructor, a lost connection raises OnLostConnect and resets the
+            // pending request.
             reConnector = new WebSocketAutoReConnector(ref socket, connectorMaxReTryTime, connectorMaxReTryTimeSpan);
             reConnector.OnConnected += reConnector_OnConnected;
             socket.OnMessage += socket_OnMessage;
+            socket.OnClose += socket_OnClose;
             this.socket = socket;
             OnReady = onReady;
             if (syncInit == true)
@@ -174,10 +175,10 @@ namespace VALRINOR.WebSocketSharp.Client
         /// <param name="serviceSocket"></param>
         public DefaultWSClient(ref WebSocket serviceSocket)
         {
-            // This constructor creates no reconnector, so Dispose throws NullReferenceException on
-            // the reconnector call.
+            // This constructor creates no reconnector, so Dispose has none to dispose.
             this.socket = serviceSocket;
             socket.OnMessage += socket_OnMessage;
+            socket.OnClose += socket_OnClose;
         }
         /// <summary>
         /// 最长等待连接时间
@@ -227,13 +228,14 @@ namespace VALRINOR.WebSocketSharp.Client
                     {
                         //说明是请求的返回
                         string requestId = responsePackage.RequestId;
-                        if (requestTask == null)
+                        WaittingInfo task = requestTask;
+                        // Only the reply to the request being executed is taken; a late reply to
+                        // an earlier request is dropped.
+                        if (task == null || task.RequestId != requestId)
                         {
                             return;
                         }
-                        // Only one request can be tracked at a time, through the single
-                        // requestTask; a reply is not checked against the RequestId that was sent.
-                        object body = requestTask.Body;
+                        object body = task.Body;
 
                         if (body == null)
                         {
@@ -270,9 +272,9 @@ namespace VALRINOR.WebSocketSharp.Client
                             //返回给前段的类型就是他了
                             responsePackage.Body = fixedType;
                             // Locked so that DoExecute never reads a half-written ResponsePackage.
-                            lock (requestTask)
+                            lock (task)
                             {
-                                requestTask.ResponsePackage = responsePackage;
+                                task.ResponsePackage = responsePackage;
                             }
                         }
                         else
@@ -332,51 +334,56 @@ namespace VALRINOR.WebSocketSharp.Client
             // ErrMsg.
             T returnValue = Activator.CreateInstance<T>();
 
-            string requestId = Guid.NewGuid().ToString("N");
-
-            // These fields are written on the shared requestTask, so concurrent Execute calls
-            // overwrite each other's request.
-            requestTask.ApiName = request.GetApiName();
-            requestTask.RequestId = requestId;
-            requestTask.Body = request;
-            requestTask.Session = session;
-
-            string requestJson = JSON.ToJSON(requestTask, jpr);
-            socket.SendAsync(requestJson, null);
-            DateTime now = DateTime.Now;
-            bool success = false;
-            // Busy-waits for up to 3000 ms with no sleep, keeping one core busy while waiting.
-            while ((DateTime.Now - now).TotalMilliseconds < 3000)
+            // One request is executed at a time: the reply slot is shared, so a concurrent
+            // call waits here for the one before it.
+            lock (executeLock)
             {
-                if (requestTask.ResponsePackage != null && requestTask.ResponsePackage.Body != null)
+                string requestId = Guid.NewGuid().ToString("N");
+
+                // A fresh slot, so a late reply to an earlier request is not taken for this one.
+                requestTask = new WaittingInfo();
+                requestTask.ApiName = request.GetApiName();
+                requestTask.RequestId = requestId;
+                requestTask.Body = request;
+                requestTask.Session = session;
+
+                string requestJson = JSON.ToJSON(requestTask, jpr);
+                socket.SendAsync(requestJson, null);
+                DateTime now = DateTime.Now;
+                bool success = false;
+                // Busy-waits for up to 3000 ms with no sleep, keeping one core busy while waiting.
+                while ((DateTime.Now - now).TotalMilliseconds < 3000)
                 {
-                    lock (requestTask)
+                    if (requestTask.ResponsePackage != null && requestTask.ResponsePackage.Body != null)
                     {
-                        //如果请求的返回包不为空，说明返回值被插入
-                        if (requestTask.ResponsePackage != null && requestTask.ResponsePackage.Body != null)
+                        lock (requestTask)
                         {
-                            // The body is copied before the slot is replaced, so the caller does
-                            // not keep the instance the receive handler wrote.
-                            object deepRet = JSON.DeepCopy(requestTask.ResponsePackage.Body);
-                            //清空队列
-                            requestTask = new WaittingInfo();
-                            // If the reply body is not a T, the cast yields null, and null is
-                            // returned with success set.
-                            returnValue = deepRet as T;
-                            success = true;
-                            break;
+                            //如果请求的返回包不为空，说明返回值被插入
+                            if (requestTask.ResponsePackage != null && requestTask.ResponsePackage.Body != null)
+                            {
+                                // The body is copied before the slot is replaced, so the caller does
+                                // not keep the instance the receive handler wrote.
+                                object deepRet = JSON.DeepCopy(requestTask.ResponsePackage.Body);
+                                //清空队列
+                                requestTask = new WaittingInfo();
+                                // If the reply body is not a T, the cast yields null, and null is
+                                // returned with success set.
+                                returnValue = deepRet as T;
+                                success = true;
+                                break;
+                            }
                         }
                     }
                 }
-            }
-            //--- 如果3秒内没有获得返回值怎么办?
-            if (!success)
-            {
-                //加上错误信息
-                returnValue.ErrMsg = "请求超时,发送请求后未接收到返回值";
+                //--- 如果3秒内没有获得返回值怎么办?
+                if (!success)
+                {
+                    //加上错误信息
+                    returnValue.ErrMsg = "请求超时,发送请求后未接收到返回值";
 
+                }
+                return returnValue;
             }
-            return returnValue;
         }
 
         /// <summary>
@@ -386,15 +393,16 @@ namespace VALRINOR.WebSocketSharp.Client
         {
             socket.OnMessage -= socket_OnMessage;
             // Once this is null, incoming replies are dropped by the null check in
-            // socket_OnMessage, and DoExecute would throw.
+            // socket_OnMessage.
             requestTask = null;
-            reConnector.Dispose();
+            reConnector?.Dispose();
         }
         public class WaittingInfo : WebsocketRequestPackage
         {
             public WebsocketResponsePackage ResponsePackage;
         }
         protected WaittingInfo requestTask = new WaittingInfo();
+        private readonly object executeLock = new object();
 
         /// <summary>
         /// With type extensions off, the JSON carries no type metadata; that is why
