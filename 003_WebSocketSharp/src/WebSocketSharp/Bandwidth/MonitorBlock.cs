@@ -15,8 +15,8 @@ namespace WebSocketSharp.Bandwidth
     public abstract class MonitorBlock : IMonitorBlock
     {
         /// <summary>
-        /// Measures only the time spent in the throttling delay. _stopWatch measures the whole
-        /// block.
+        /// Measures the transfer after the throttling delay: NetworkMonitor sleeps for what this
+        /// time falls short of the limit. _stopWatch measures the whole block.
         /// </summary>
         private Stopwatch _networkSpeedStopWatch = new Stopwatch();
         private Stopwatch _stopWatch = new Stopwatch();
@@ -168,7 +168,7 @@ namespace WebSocketSharp.Bandwidth
 
             base.Begin();
             // ReceiveStart may sleep to hold the download rate. That sleep happens before the
-            // delay stopwatch starts.
+            // network-speed stopwatch starts, so that stopwatch times the transfer alone.
             NetworkMonitor.Instance.ReceiveStart(_bytes);
             StartMonitoringTrafic();
         }

@@ -34,8 +34,8 @@ namespace WebSocketSharp.Bandwidth
         private static List<NetworkTrafic> _uploadTraffic = new List<NetworkTrafic>();
 
         /// <summary>
-        /// Average milliseconds per byte spent in the delay part of a block. It stays 0 until a
-        /// transfer completes, so nothing is throttled at first.
+        /// Average milliseconds per byte spent in the transfer part of a block, after its delay. It
+        /// stays 0 until a transfer completes, so nothing is throttled at first.
         /// </summary>
         internal double AvgNetworkSpeedUploadTimePerByte { get; private set; } = 0;
         internal double AvgNetworkSpeedDownloadTimePerByte { get; private set; } = 0;
@@ -144,10 +144,10 @@ namespace WebSocketSharp.Bandwidth
             if (totalBytes > 0)
                 actualMillisecondsPerByte = (double)totalMilliseconds / totalBytes;
 
-            // Example: 2000 ms for 4000 bytes is 0.5 ms per byte, which gives 2000 B/s. If the
-            // total time is 0, this divides by zero and the double-to-long cast gives an undefined
-            // result.
-            BandwidthView.Instance.ActualDownloadBytesPerSecond = (long)((double)1000 / actualMillisecondsPerByte);
+            // Example: 2000 ms for 4000 bytes is 0.5 ms per byte, which gives 2000 B/s. A total
+            // time of 0 gives no rate, so the last one stays.
+            if (actualMillisecondsPerByte > 0)
+                BandwidthView.Instance.ActualDownloadBytesPerSecond = (long)((double)1000 / actualMillisecondsPerByte);
         }
 
         private void CalculateUploadAvg()
@@ -176,9 +176,10 @@ namespace WebSocketSharp.Bandwidth
             if (totalBytes > 0)
                 actualMillisecondsPerByte = (double)totalMilliseconds / totalBytes;
 
-            // The upload rate is derived the same way as the download rate, with the same result
+            // The upload rate is derived the same way as the download rate, and is not changed
             // when the total time is 0.
-            BandwidthView.Instance.ActualUploadBytesPerSecond = (long)((double)1000 / actualMillisecondsPerByte);
+            if (actualMillisecondsPerByte > 0)
+                BandwidthView.Instance.ActualUploadBytesPerSecond = (long)((double)1000 / actualMillisecondsPerByte);
         }
 
         /// <summary>
