@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Linq;
 using System.Text;
 using System.Net.Sockets;
 
@@ -57,14 +58,14 @@ namespace WebSocketSharp
             byte[] destIPbytes;
             byte[] destPortbytes;
 
-            // Connexion à la socket
-            socket = new TcpClient(proxyAdress, proxyPort);
-
             // Recupération des bytes IP du distant
             destIP = Dns.GetHostAddresses(destAddress);
-            // Only the first resolved address is used. If it is IPv6, its 16 bytes run past the
-            // four DSTIP bytes this request has room for.
-            destIPbytes = destIP[0].GetAddressBytes();
+            // The first IPv4 address is used: DSTIP has room for four bytes only. A name with no
+            // IPv4 address throws here, before the proxy is connected to.
+            destIPbytes = destIP.First(ip => ip.AddressFamily == AddressFamily.InterNetwork).GetAddressBytes();
+
+            // Connexion à la socket
+            socket = new TcpClient(proxyAdress, proxyPort);
             // BitConverter gives the bytes in machine order. Index 1 then index 0 are the low two
             // bytes in big-endian order only on a little-endian machine. Example: port 8080
             // (0x1F90) is sent as 0x1F, 0x90.
@@ -144,6 +145,10 @@ namespace WebSocketSharp
             // Socket
             TcpClient socket;
 
+            // Recupération des bytes IP du distant => si destAddress n'est pas une IP, on resoud le nom en IP
+            // GetHostAddresses retourne une IP en premier, puis genere une erreur si pas trouvé
+            IPAddress[] destIP = Dns.GetHostAddresses(destAddress);
+
             // Connexion à la socket
             socket = new TcpClient(proxyAdress, proxyPort);
 
@@ -186,17 +191,17 @@ namespace WebSocketSharp
                     case 0x02: // USER/PWD--------
                         // Génération de la trame d'authentification
                         buffer[0] = 0x01; // VERSION
-                        // ULEN and PLEN are single bytes and use the string's character count, not
-                        // its UTF-8 byte count. Names with non-ASCII characters or longer than 255
-                        // characters give a wrong length. A combined length over 254 also overruns
-                        // the 257-byte buffer.
-                        buffer[1] = (byte)userName.Length; // ULEN
-                        Encoding.UTF8.GetBytes(userName).CopyTo(buffer, 2); // USER
-                        buffer[2 + userName.Length] = (byte)password.Length; // PLEN
-                        Encoding.UTF8.GetBytes(password).CopyTo(buffer, 2 + userName.Length + 1); // PASSWD
+                        // ULEN and PLEN are single bytes holding the UTF-8 byte counts. A combined
+                        // length over 254 bytes overruns the 257-byte buffer and throws.
+                        byte[] userBytes = Encoding.UTF8.GetBytes(userName);
+                        byte[] passwordBytes = Encoding.UTF8.GetBytes(password);
+                        buffer[1] = (byte)userBytes.Length; // ULEN
+                        userBytes.CopyTo(buffer, 2); // USER
+                        buffer[2 + userBytes.Length] = (byte)passwordBytes.Length; // PLEN
+                        passwordBytes.CopyTo(buffer, 2 + userBytes.Length + 1); // PASSWD
                         // The frame length is 1 version byte + 1 ULEN byte + user + 1 PLEN byte +
                         // password. Example: user "ab" and password "xyz" give 2+2+1+3 = 8 bytes.
-                        socket.GetStream().Write(buffer, 0, 2 + userName.Length + 1 + password.Length);
+                        socket.GetStream().Write(buffer, 0, 2 + userBytes.Length + 1 + passwordBytes.Length);
 
                         len = socket.GetStream().Read(bufferAnswer, 0, 257);
                         if (len != 2)
@@ -236,9 +241,6 @@ namespace WebSocketSharp
             buffer[2] = 0x00; // RSV
 
             byte[] hostbytes;
-            // Recupération des bytes IP du distant => si destAddress n'est pas une IP, on resoud le nom en IP
-            // GetHostAddresses retourne une IP en premier, puis genere une erreur si pas trouvé
-            IPAddress[] destIP = Dns.GetHostAddresses(destAddress);
             // The name is always resolved locally, and GetHostAddresses throws if it cannot be
             // resolved. So this always sends an IP address, and the domain-name branch below is
             // only reached if the first entry is null.
@@ -278,8 +280,16 @@ namespace WebSocketSharp
 
             // On attend la réponse
             len = socket.GetStream().Read(bufferAnswer, 0, 257);
-            // The length of the reply is not checked. Only the status byte is used, and the bound
-            // address in the rest of the reply is ignored.
+            // A reply shorter than two bytes has no status byte of its own: the buffer still holds
+            // the method selection's.
+            if (len < 2)
+            {
+                socket.Close();
+                Console.WriteLine("SOCKS5 Protocol error : Response (connect request) should be at least 2 bytes long");
+                return null;
+            }
+            // Only the status byte is used, and the bound address in the rest of the reply is
+            // ignored.
             switch (bufferAnswer[1])
             {
                 case 0x00:
@@ -317,7 +327,8 @@ namespace WebSocketSharp
 
             // Echec
             socket.Close();
-            // Unlike the SOCKS4 path, the error text is built but never printed.
+            // As in the SOCKS4 path, the reason only goes to the console.
+            Console.WriteLine(error);
             return null;
         }
 
@@ -347,11 +358,11 @@ namespace WebSocketSharp
             // Lecture de la réponse
             tcpc.GetStream().Read(bytesToRead, 0, 500);
             var response = Encoding.UTF8.GetString(bytesToRead);
-            // A "200" anywhere in the response counts as success, not only as the status code.
-            int index = response.IndexOf("200");
-            if (index == -1)
+            // Only a 200 status code in the status line counts as success.
+            string[] statusLine = response.Split(' ', '\r', '\n');
+            if (statusLine.Length < 2 || statusLine[1] != "200")
             {
-                // The proxy connection is not closed on this failure path.
+                tcpc.Close();
                 return null; // Erreur
             }
             return tcpc; // OK 
