@@ -123,6 +123,12 @@ namespace Tests
             server.Unlock("5 (101)", "1111");
             Assert.True(Helpers.Until(() => soupOrder.Status == OrderStatus.Closed));
             Assert.Equal(new[] { "7 (102)" }, server.TableList("1111")["result"]["tables"].ToObject<string[]>());
+
+            // A payment that cannot be added while locked is shown to staff.
+            Assert.True((bool)server.TableLock("7 (102)", "2222")["result"]["confirmed"]);
+            server.Transaction("7 (102)", "0000", 1200, 0);
+            Assert.True(Helpers.Until(() => HasMessage("error", "Unknown PIN.")));
+            Assert.Empty(fishOrder.PaymentItems);
         }
 
         [Fact]

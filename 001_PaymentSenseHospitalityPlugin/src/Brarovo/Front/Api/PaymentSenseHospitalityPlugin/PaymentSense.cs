@@ -10,6 +10,7 @@ using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.PaymentSenseHospitalityPlugin.PaymentSenseTypes;
 using Brarovo.Front.Api.PaymentSenseHospitalityPlugin.Properties;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -23,7 +24,7 @@ namespace Brarovo.Front.Api.PaymentSenseHospitalityPlugin
         private static int _id;
         private readonly string url;
         private readonly WebSocket ws;
-        private readonly Dictionary<Guid, Queue<MessageBase>> responses = new Dictionary<Guid, Queue<MessageBase>>();
+        private readonly ConcurrentDictionary<Guid, ConcurrentQueue<MessageBase>> responses = new ConcurrentDictionary<Guid, ConcurrentQueue<MessageBase>>();
         private readonly bool filterTables = Settings.Default.filter_tables_by_waiter;
         private bool reconnect;
         private bool Connecting { get; set; }
@@ -116,10 +117,10 @@ namespace Brarovo.Front.Api.PaymentSenseHospitalityPlugin
                         var order = operations.GetOrderById(orderId);
                         if (responses.ContainsKey(order.Id))
                         {
-                            responses.Remove(order.Id);
+                            responses.TryRemove(order.Id, out _);
                         }
 
-                        responses.Add(order.Id, new Queue<MessageBase>());
+                        responses.TryAdd(order.Id, new ConcurrentQueue<MessageBase>());
                         var t = DateTime.Now;
                         try
                         {
@@ -154,7 +155,7 @@ namespace Brarovo.Front.Api.PaymentSenseHospitalityPlugin
                         {
                             if (responses[order.Id].Count != 0)
                             {
-                                var response = responses[orderId].Dequeue();
+                                responses[orderId].TryDequeue(out var response);
                                 if (response != null)
                                 {
                                     PluginContext.Log.Info("We have message "
@@ -180,11 +181,12 @@ namespace Brarovo.Front.Api.PaymentSenseHospitalityPlugin
                     catch (Exception e)
                     {
                         PluginContext.Log.Error(e.ToString());
+                        operations.AddErrorMessage(e.Message, "PaymentSense");
                     }
                 });
                 if (responses.ContainsKey(orderId))
                 {
-                    responses.Remove(orderId);
+                    responses.TryRemove(orderId, out _);
                 }
 
                 if (pay_order)
@@ -449,9 +451,9 @@ namespace Brarovo.Front.Api.PaymentSenseHospitalityPlugin
                     var o = GetOrder(t);
                     if (o != null)
                     {
-                        if (responses.ContainsKey(o.Id))
+                        if (responses.TryGetValue(o.Id, out var queue))
                         {
-                            this.responses[o.Id].Enqueue(data);
+                            queue.Enqueue(data);
                         }
                         else
                         {
