@@ -216,10 +216,18 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                                 return;
                             }
 
-                            // The tip is added as a donation authenticated with the PIN "0000";
-                            // the card payment itself is already taken at this point whether or
-                            // not this succeeds.
-                            operationService.AddDonation(order, suitableDonationType, donationPaymentType, null, true, tips, operationService.AuthenticateByPin("0000"));
+                            // The tip is added as a donation authenticated with the tips_pin
+                            // setting. The card payment itself is already taken at this point, so a
+                            // tip that cannot be added is reported and does not fail the payment.
+                            try
+                            {
+                                operationService.AddDonation(order, suitableDonationType, donationPaymentType, null, true, tips, operationService.AuthenticateByPin(Settings.Default.tips_pin));
+                            }
+                            catch (Exception ex)
+                            {
+                                PluginContext.Log.Error(ex.ToString());
+                                PluginContext.Operations.AddWarningMessage($"Tips were not added: {ex.Message} Payment processed without tips.", "Payment Sense");
+                            }
                         }
 
                     }
@@ -269,6 +277,9 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                             throw new PaymentActionFailedException("Unable to contact PaymentSense Server: Check URL.", false);
                         }
                     }
+                    // A response with no stream fails as well.
+                    PluginContext.Log.ErrorFormat("Unable to contact PaymentSense Server: Check URL: {0}", Settings.Default.server);
+                    throw new PaymentActionFailedException("Unable to contact PaymentSense Server: Check URL.", false);
                 }
                 else
                 {
@@ -411,6 +422,9 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                             throw new PaymentActionFailedException("Unable to contact PaymentSense Server: Check URL.", false);
                         }
                     }
+                    // A response with no stream fails as well.
+                    PluginContext.Log.ErrorFormat("Unable to contact PaymentSense Server: Check URL: {0}", Settings.Default.server);
+                    throw new PaymentActionFailedException("Unable to contact PaymentSense Server: Check URL.", false);
                 }
                 else
                 {

@@ -139,7 +139,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
 
                             PluginContext.Operations.AddDonation(order, donationType, paymentType, null, true,
                                 Donations[orderId],
-                                PluginContext.Operations.AuthenticateByPin("YOUR_PIN"),
+                                PluginContext.Operations.AuthenticateByPin(Settings.Default.tips_pin),
                                 null);
                             success_keys.Add(orderId);
                         }

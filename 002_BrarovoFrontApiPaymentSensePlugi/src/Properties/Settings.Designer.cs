@@ -75,5 +75,14 @@ namespace Brarovo.Front.Api.PaymentSensePlugin.Properties {
                 return ((bool)(this["manual_payment"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("0000")]
+        public string tips_pin {
+            get {
+                return ((string)(this["tips_pin"]));
+            }
+        }
     }
 }
