@@ -33,10 +33,12 @@ namespace Tests
         [Fact]
         public void StartIsRefusedWithoutALicenceAndShutsDown()
         {
-            new PaymentSensePlugin();
+            var plugin = new PaymentSensePlugin();
             Assert.Equal("PaymentSense: Unable to initialize plugin", PluginContext.ShutdownReason);
             Assert.Empty(pos.Buttons);
             Assert.Empty(pos.Messages);
+            // It started no UI thread, so disposing it shuts none down.
+            plugin.Dispose();
         }
 
         [Fact]

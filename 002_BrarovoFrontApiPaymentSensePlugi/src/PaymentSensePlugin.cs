@@ -51,8 +51,15 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
 
         public Timer IntervalTimer { get; set; }
 
+        /// <summary>
+        /// Set when this plugin started the UI thread's Application, the only one Dispose shuts down.
+        /// </summary>
+        private static bool ownsUiDispatcher;
+
         public void Dispose()
         {
+            IntervalTimer?.Dispose();
+
             // Subscriptions are disposed in reverse order of registration. paymentSystem1 is
             // pushed last, so it is disposed first.
             while(subscriptions.Count > 0)
@@ -60,7 +67,11 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                 subscriptions.Pop().Dispose();
             }
 
-            ShutdownUiDispatcher();
+            // The host's own Application, or none when the start ended early, is left alone.
+            if (ownsUiDispatcher)
+            {
+                ShutdownUiDispatcher();
+            }
         }
 
         public PaymentSensePlugin()
@@ -103,6 +114,10 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
             // This is reached only when registration did not throw. On the early returns above,
             // the processor is not in the stack.
             subscriptions.Push(paymentSystem1);
+
+            // Queued tips are added once their orders are closed; the queue is checked every ten
+            // seconds.
+            IntervalTimer = new Timer(IntervalTimer_Elapsed, null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(10));
         }
 
         private void IntervalTimer_Elapsed(object state)
@@ -212,10 +227,11 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
         }
         public void CloseSession(IViewManager vm, IReceiptPrinter printer)
         {
+            PaymentSense ps = null;
             try
             {
 
-                var ps = new PaymentSense(Settings.Default.server, Settings.Default.token, Settings.Default.api_version);
+                ps = new PaymentSense(Settings.Default.server, Settings.Default.token, Settings.Default.api_version);
                 if (!ps.Connect())
                 {
                     PluginContext.Log.ErrorFormat("Unable to contact PaymentSense Server: Check URL: {0}", Settings.Default.server);
@@ -286,6 +302,10 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                 PluginContext.Operations.AddErrorMessage(exception.Message, "Payment Sense");
                 PluginContext.Log.Error(exception.ToString());
             }
+            finally
+            {
+                ps?.Close();
+            }
         }
 
         private static void InitializeUiDispatcher()
@@ -327,6 +347,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                 uiThread.Start();
 
                 uiThreadStartedSignal.WaitOne();
+                ownsUiDispatcher = true;
             }
         }
 
