@@ -125,7 +125,11 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
 
             message.raw = request;
             // Every parsed message is kept so the polling loop in Send can find the reply by id.
-            this.messages.Add(message);
+            // The list is shared with that loop's thread, so it is locked.
+            lock (this.messages)
+            {
+                this.messages.Add(message);
+            }
         }
 
         public Action Verify(int id)
@@ -219,7 +223,10 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
         public async Task<MessageBase> Send(MessageBase message, int message_id = -1)
         {
             // Drops earlier replies, so only one request may be pending at a time.
-            this.messages.Clear();
+            lock (this.messages)
+            {
+                this.messages.Clear();
+            }
             try
             {
                 // -1 means a fresh id; a given id answers a request from the terminal.
@@ -243,9 +250,13 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                     {
                         if (this.ws.ReadyState != WebSocketState.Open)
                             return null;
-                        if (this.messages.Exists(a => a.id == message_id))
+                        MessageBase result;
+                        lock (this.messages)
                         {
-                            var result = this.messages.LastOrDefault(a => a.id == message_id);
+                            result = this.messages.LastOrDefault(a => a.id == message_id);
+                        }
+                        if (result != null)
+                        {
                             // Error replies come back as plain MessageBase whatever the method, so
                             // callers casting to a result type get null.
                             if (result.error != null)
