@@ -277,15 +277,10 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                             throw new PaymentActionFailedException("Unable to contact PaymentSense Server: Check URL.", false);
                         }
                     }
-                    // A response with no stream fails as well.
-                    PluginContext.Log.ErrorFormat("Unable to contact PaymentSense Server: Check URL: {0}", Settings.Default.server);
-                    throw new PaymentActionFailedException("Unable to contact PaymentSense Server: Check URL.", false);
                 }
-                else
-                {
-                    PluginContext.Log.ErrorFormat("Unable to contact PaymentSense Server: Check URL: {0}", Settings.Default.server);
-                    throw new PaymentActionFailedException("Unable to contact PaymentSense Server: Check URL.", false);
-                }
+                // With no response, or a response with no stream, it fails all the same.
+                PluginContext.Log.ErrorFormat("Unable to contact PaymentSense Server: Check URL: {0}", Settings.Default.server);
+                throw new PaymentActionFailedException("Unable to contact PaymentSense Server: Check URL.", false);
             }
             catch (PaymentActionFailedException ex)
             {
@@ -422,15 +417,10 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                             throw new PaymentActionFailedException("Unable to contact PaymentSense Server: Check URL.", false);
                         }
                     }
-                    // A response with no stream fails as well.
-                    PluginContext.Log.ErrorFormat("Unable to contact PaymentSense Server: Check URL: {0}", Settings.Default.server);
-                    throw new PaymentActionFailedException("Unable to contact PaymentSense Server: Check URL.", false);
                 }
-                else
-                {
-                    PluginContext.Log.ErrorFormat("Unable to contact PaymentSense Server: Check URL: {0}", Settings.Default.server);
-                    throw new PaymentActionFailedException("Unable to contact PaymentSense Server: Check URL.", false);
-                }
+                // With no response, or a response with no stream, it fails all the same.
+                PluginContext.Log.ErrorFormat("Unable to contact PaymentSense Server: Check URL: {0}", Settings.Default.server);
+                throw new PaymentActionFailedException("Unable to contact PaymentSense Server: Check URL.", false);
             }
             catch (PaymentActionFailedException ex)
             {
