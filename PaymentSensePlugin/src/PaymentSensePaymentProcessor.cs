@@ -102,21 +102,21 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                         throw new PaymentActionFailedException(string.Format("Payment sense: PDQ with ID {0} is incorrect or PDQ is offline.", Settings.Default.terminal_id), false);
                     }
 
-                    var isPaid = paymentSenseConnector.Payment(tpi, sum);
+                    var paymentResult = paymentSenseConnector.Payment(tpi, sum);
 
-                    if(isPaid?.error != null)
+                    if(paymentResult?.error != null)
                     {
-                        throw new PaymentActionFailedException($"{isPaid.error.message ?? "Payment error"}", false);
+                        throw new PaymentActionFailedException($"{paymentResult.error.message ?? "Payment error"}", false);
                     }
 
                     // Check if terminal requested cheque to be printed
-                    if (isPaid?.result.receiptLines != null && Settings.Default.print_receipt)
+                    if (paymentResult?.result.receiptLines != null && Settings.Default.print_receipt)
                     {
                         ReceiptSlip slip = new ReceiptSlip();
                         XElement doc = new XElement("doc");
-                        if (isPaid.result.receiptLines.CUSTOMER != null)
+                        if (paymentResult.result.receiptLines.CUSTOMER != null)
                         {
-                            foreach (var line in isPaid.result.receiptLines.CUSTOMER)
+                            foreach (var line in paymentResult.result.receiptLines.CUSTOMER)
                             {
                                 if (line.type == "TEXT")
                                 {
@@ -139,10 +139,10 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                             printer.Print(slip);
                         }
 
-                        if (isPaid.result.receiptLines.MERCHANT != null)
+                        if (paymentResult.result.receiptLines.MERCHANT != null)
                         {
                             doc = new XElement("doc");
-                            foreach (var line in isPaid.result.receiptLines.MERCHANT)
+                            foreach (var line in paymentResult.result.receiptLines.MERCHANT)
                             {
                                 if (line.type == "TEXT")
                                 {
@@ -164,7 +164,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                         }
                     }
 
-                    if (isPaid?.result?.transactionResult == "SUCCESSFUL")
+                    if (paymentResult?.result?.transactionResult == "SUCCESSFUL")
                     {
                         PluginContext.Log.Info("Successful");
 
@@ -172,27 +172,27 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                         // objects; the bin is always stored empty.
                         context.SetRollbackData(new AuthData
                         {
-                            authCode = isPaid?.result.authCode,
+                            authCode = paymentResult?.result.authCode,
                             bin = "",
-                            lastFour = isPaid.result.primaryAccountNumber.Length < 4 ? isPaid.result.primaryAccountNumber : isPaid.result.primaryAccountNumber.Substring(isPaid.result.primaryAccountNumber.Length - 4),
-                            method = isPaid.result.paymentMethod,
-                            scheme = isPaid.result.cardSchemeName
+                            lastFour = paymentResult.result.primaryAccountNumber.Length < 4 ? paymentResult.result.primaryAccountNumber : paymentResult.result.primaryAccountNumber.Substring(paymentResult.result.primaryAccountNumber.Length - 4),
+                            method = paymentResult.result.paymentMethod,
+                            scheme = paymentResult.result.cardSchemeName
                         }); //for rollback
 
                         context.SetCustomData(new AuthData
                         {
-                            authCode = isPaid?.result.authCode,
+                            authCode = paymentResult?.result.authCode,
                             bin = "",
-                            lastFour = isPaid.result.primaryAccountNumber.Length < 4 ? isPaid.result.primaryAccountNumber : isPaid.result.primaryAccountNumber.Substring(isPaid.result.primaryAccountNumber.Length - 4),
-                            method = isPaid.result.paymentMethod,
-                            scheme = isPaid.result.cardSchemeName
+                            lastFour = paymentResult.result.primaryAccountNumber.Length < 4 ? paymentResult.result.primaryAccountNumber : paymentResult.result.primaryAccountNumber.Substring(paymentResult.result.primaryAccountNumber.Length - 4),
+                            method = paymentResult.result.paymentMethod,
+                            scheme = paymentResult.result.cardSchemeName
                         });
 
-                        if (isPaid.result.amountGratuity > 0)
+                        if (paymentResult.result.amountGratuity > 0)
                         {
                             // amountGratuity is in minor units, so dividing by 100 gives the tip
                             // in currency: 250 becomes 2.50.
-                            decimal tips = ((decimal)isPaid.result.amountGratuity / 100);
+                            decimal tips = ((decimal)paymentResult.result.amountGratuity / 100);
 
                             // The donation type must accept an external card payment type with the
                             // same name as this plugin's payment type; the last matching type is
@@ -236,7 +236,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                         // Manual confirmation is offered only on TIMED_OUT, only with a view
                         // manager (silent payments pass null) and only when manual_payment is
                         // enabled.
-                        if (isPaid?.result?.transactionResult == "TIMED_OUT")
+                        if (paymentResult?.result?.transactionResult == "TIMED_OUT")
                         {
                             if (viewManager != null)
                             {
@@ -257,7 +257,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
 
                         // Any result other than SUCCESSFUL, including a null result, fails the
                         // payment with the terminal's result text, or "Error" when there is none.
-                        throw new PaymentActionFailedException($"{isPaid?.result?.transactionResult ?? "Error"}", false);
+                        throw new PaymentActionFailedException($"{paymentResult?.result?.transactionResult ?? "Error"}", false);
                     }
                 }
             }
@@ -346,23 +346,23 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                         throw new PaymentActionFailedException(string.Format("Payment sense: PDQ with ID {0} is incorrect or PDQ is offline.", Settings.Default.terminal_id), false);
                     }
 
-                    PaymentResult isRefunded = paymentSenseConnector.Refund(tpi, sum);
+                    PaymentResult refundResult = paymentSenseConnector.Refund(tpi, sum);
 
                     // Unlike Pay, this dereferences the result without a null check before reading
                     // the error.
-                    if (isRefunded.error != null)
+                    if (refundResult.error != null)
                     {
-                        throw new PaymentActionFailedException($"{isRefunded.error.message}", false);
+                        throw new PaymentActionFailedException($"{refundResult.error.message}", false);
                     }
 
                     // Check if terminal requested cheque to be printed
-                    if (isRefunded?.result.receiptLines != null && Settings.Default.print_receipt)
+                    if (refundResult?.result.receiptLines != null && Settings.Default.print_receipt)
                     {
                         ReceiptSlip slip = new ReceiptSlip();
                         XElement doc = new XElement("doc");
-                        if (isRefunded.result.receiptLines.CUSTOMER != null)
+                        if (refundResult.result.receiptLines.CUSTOMER != null)
                         {
-                            foreach (var line in isRefunded.result.receiptLines.CUSTOMER)
+                            foreach (var line in refundResult.result.receiptLines.CUSTOMER)
                             {
                                 if (line.type == "TEXT")
                                 {
@@ -373,10 +373,10 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                             printer.Print(slip);
                         }
 
-                        if (isRefunded.result.receiptLines.MERCHANT != null)
+                        if (refundResult.result.receiptLines.MERCHANT != null)
                         {
                             doc = new XElement("doc");
-                            foreach (var line in isRefunded.result.receiptLines.MERCHANT)
+                            foreach (var line in refundResult.result.receiptLines.MERCHANT)
                             {
                                 if (line.type == "TEXT")
                                 {
@@ -389,14 +389,14 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                     }
 
 
-                    if (isRefunded?.result?.transactionResult == "SUCCESSFUL")
+                    if (refundResult?.result?.transactionResult == "SUCCESSFUL")
                     {
                         PluginContext.Log.Info("Successful");
                     }
                     else
                     {
                         // Any refund result other than SUCCESSFUL fails the return.
-                        throw new PaymentActionFailedException($"{isRefunded?.result?.transactionResult ?? "Error"}", false);
+                        throw new PaymentActionFailedException($"{refundResult?.result?.transactionResult ?? "Error"}", false);
                     }
                    
                 }

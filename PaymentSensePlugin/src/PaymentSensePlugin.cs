@@ -23,7 +23,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
         /// <summary>
         /// Основной провайдер, регистрирует в iiko тип оплаты PaymentSense.
         /// </summary>
-        private static readonly PaymentSensePaymentProcessor paymentSystem1 = new PaymentSensePaymentProcessor();
+        private static readonly PaymentSensePaymentProcessor paymentSystem = new PaymentSensePaymentProcessor();
 
         private readonly Stack<IDisposable> subscriptions;
 
@@ -38,9 +38,9 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
             {
                 // This returns the first active payment type for this payment system, or null when
                 // none is active.
-                if (paymentSystem1 != null)
+                if (paymentSystem != null)
                 {
-                    var pts = PluginContext.Operations.GetActivePaymentTypes(paymentSystem1.PaymentSystemName);
+                    var pts = PluginContext.Operations.GetActivePaymentTypes(paymentSystem.PaymentSystemName);
                     return pts.FirstOrDefault();
                 } else
                 {
@@ -60,7 +60,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
         {
             IntervalTimer?.Dispose();
 
-            // Subscriptions are disposed in reverse order of registration. paymentSystem1 is
+            // Subscriptions are disposed in reverse order of registration. paymentSystem is
             // pushed last, so it is disposed first.
             while(subscriptions.Count > 0)
             {
@@ -82,7 +82,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
             try
             {
                 //регистрируем новый тип оплаты
-                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentSystem1, true, default(FiscalPaymentTypeGroup)));
+                subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(paymentSystem, true, default(FiscalPaymentTypeGroup)));
 
                 subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu("Payment Sense", x => { CloseSession(x.Item1, x.Item2); }));
 
@@ -95,7 +95,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
             }
             catch (PaymentSystemRegistrationException ex)
             {
-                PluginContext.Log.WarnFormat("Payment system '{0}': '{1}' wasn't registered. Reason: {2}", paymentSystem1.PaymentSystemKey, paymentSystem1.PaymentSystemName, ex.Message);
+                PluginContext.Log.WarnFormat("Payment system '{0}': '{1}' wasn't registered. Reason: {2}", paymentSystem.PaymentSystemKey, paymentSystem.PaymentSystemName, ex.Message);
                 PluginContext.Shutdown("PaymentSense: Unable to initialize plugin");
                 return;
             }
@@ -113,7 +113,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
 
             // This is reached only when registration did not throw. On the early returns above,
             // the processor is not in the stack.
-            subscriptions.Push(paymentSystem1);
+            subscriptions.Push(paymentSystem);
 
             // Queued tips are added once their orders are closed; the queue is checked every ten
             // seconds.
