@@ -121,10 +121,8 @@ namespace WebSocketSharp.Bandwidth
             long totalNetworkSpeedMilliseconds, totalMilliseconds, totalBytes;
             lock (_downloadTraffic)
             {
-                // Despite their names, NetworkSpeedTicks and TickCount hold milliseconds, so the
-                // totals are in ms.
-                totalNetworkSpeedMilliseconds = _downloadTraffic.Sum((traffic) => traffic.NetworkSpeedTicks);
-                totalMilliseconds = _downloadTraffic.Sum((traffic) => traffic.TickCount);
+                totalNetworkSpeedMilliseconds = _downloadTraffic.Sum((traffic) => traffic.NetworkSpeedElapsedMilliseconds);
+                totalMilliseconds = _downloadTraffic.Sum((traffic) => traffic.ElapsedMilliseconds);
                 totalBytes = _downloadTraffic.Sum((traffic) => traffic.BytesSend);
             }
 
@@ -155,8 +153,8 @@ namespace WebSocketSharp.Bandwidth
             long totalNetworkSpeedMilliseconds, totalMilliseconds, totalBytes;
             lock (_uploadTraffic)
             {
-                totalNetworkSpeedMilliseconds = _uploadTraffic.Sum((traffic) => traffic.NetworkSpeedTicks);
-                totalMilliseconds = _uploadTraffic.Sum((traffic) => traffic.TickCount);
+                totalNetworkSpeedMilliseconds = _uploadTraffic.Sum((traffic) => traffic.NetworkSpeedElapsedMilliseconds);
+                totalMilliseconds = _uploadTraffic.Sum((traffic) => traffic.ElapsedMilliseconds);
                 totalBytes = _uploadTraffic.Sum((traffic) => traffic.BytesSend);
             }
 

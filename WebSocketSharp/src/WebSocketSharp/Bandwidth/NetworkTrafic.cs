@@ -4,8 +4,8 @@ namespace WebSocketSharp.Bandwidth
 {
     internal class NetworkTrafic
     {
-        internal long NetworkSpeedTicks { get; private set; }
-        internal long TickCount { get; private set; }
+        internal long NetworkSpeedElapsedMilliseconds { get; private set; }
+        internal long ElapsedMilliseconds { get; private set; }
         internal long BytesSend { get; private set; }
         /// <summary>
         /// Set when the entry is made, that is when the block ends. NetworkMonitor ages entries out
@@ -15,9 +15,8 @@ namespace WebSocketSharp.Bandwidth
 
         internal NetworkTrafic(MonitorBlock block, long pBytesSend)
         {
-            // Both values copy milliseconds even though the property names say ticks.
-            NetworkSpeedTicks = block.NetworkSpeedElapsedMiliSeconds;
-            TickCount = block.ElapsedMiliSeconds;
+            NetworkSpeedElapsedMilliseconds = block.NetworkSpeedElapsedMiliSeconds;
+            ElapsedMilliseconds = block.ElapsedMiliSeconds;
             BytesSend = pBytesSend;
         }
     }
