@@ -47,14 +47,14 @@ namespace Tests
             var plugin = new PaymentSensePlugin();
             string url = "ws://127.0.0.1:" + Helpers.FreePort() + "/ps";
             Settings.Default["server"] = url;
-            plugin.TestConnnection();
+            plugin.TestConnection();
             Assert.True(HasMessage("error", "Unable to contact PaymentSense Server: Check URL."));
             Assert.False(HasMessage("notification", "PaymentSense: Connected to server"));
 
             using (var server = new PaymentSenseServer(url))
             {
                 server.Start();
-                plugin.TestConnnection();
+                plugin.TestConnection();
                 Assert.Equal("t", server.Token);
             }
             Assert.True(HasMessage("notification", "PaymentSense: Connected to server"));

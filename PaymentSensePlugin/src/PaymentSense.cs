@@ -18,7 +18,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
         private WebSocket ws;
 
 
-        private Action cancell_verification;
+        private Action cancel_verification;
 
         private List<MessageBase> messages { get; set; }
 
@@ -109,7 +109,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
             {
                 // Keeps the close action so a later timeout or completion notification can shut
                 // the dialog.
-                this.cancell_verification = Verify(message.id);
+                this.cancel_verification = Verify(message.id);
             }
 
             if (message.method == "terminalNotification")
@@ -118,7 +118,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
                     message.@params.notificationValue == "SIGNATURE_VERIFICATION_PROCESS_COMPLETED")
                 {
                     // Closing a WPF window has to happen on the UI thread.
-                    Application.Current.Dispatcher.Invoke(() => { cancell_verification?.Invoke(); });
+                    Application.Current.Dispatcher.Invoke(() => { cancel_verification?.Invoke(); });
                 }
             }
 

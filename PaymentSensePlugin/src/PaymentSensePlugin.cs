@@ -109,7 +109,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
             PluginContext.Log.InfoFormat("Print Receip Enabled: {0}", Settings.Default.print_receipt);
             // A failed connection test is only logged and shown as a message. The plugin stays
             // loaded.
-            TestConnnection();
+            TestConnection();
 
             // This is reached only when registration did not throw. On the early returns above,
             // the processor is not in the stack.
@@ -186,7 +186,7 @@ namespace Brarovo.Front.Api.PaymentSensePlugin
             }
         }
 
-        public void TestConnnection()
+        public void TestConnection()
         {
             PaymentSense ps = null;
             try

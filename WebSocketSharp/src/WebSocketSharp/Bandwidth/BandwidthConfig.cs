@@ -15,7 +15,7 @@ namespace WebSocketSharp.Bandwidth
         /// even when first use happens on several threads at once.
         /// </summary>
         private volatile static BandwidthConfig _instance = null;
-        private readonly static object _syncRooth = new Object();
+        private readonly static object _syncRoot = new Object();
 
         /// <summary>
         /// Gets the instance of the bandwidth view
@@ -26,7 +26,7 @@ namespace WebSocketSharp.Bandwidth
             {
                 if (_instance == null)
                 {
-                    lock (_syncRooth)
+                    lock (_syncRoot)
                     {
                         if (_instance == null)
                         {
@@ -80,7 +80,7 @@ namespace WebSocketSharp.Bandwidth
     public class BandwidthView
     {
         private volatile static BandwidthView _instance = null;
-        private readonly static object _syncRooth = new Object();
+        private readonly static object _syncRoot = new Object();
 
         /// <summary>
         /// Gets the instance of the bandwidth view
@@ -91,7 +91,7 @@ namespace WebSocketSharp.Bandwidth
             {
                 if (_instance == null)
                 {
-                    lock (_syncRooth)
+                    lock (_syncRoot)
                     {
                         if (_instance == null)
                         {

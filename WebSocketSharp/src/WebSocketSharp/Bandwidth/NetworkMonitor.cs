@@ -13,7 +13,7 @@ namespace WebSocketSharp.Bandwidth
             {
                 if (_instance == null)
                 {
-                    lock (_syncRooth)
+                    lock (_syncRoot)
                     {
                         if (_instance == null)
                         {
@@ -185,6 +185,6 @@ namespace WebSocketSharp.Bandwidth
         /// because these have no dependent initialisers.
         /// </summary>
         private volatile static NetworkMonitor _instance = null;
-        private readonly static object _syncRooth = new Object();
+        private readonly static object _syncRoot = new Object();
     }
 }

@@ -204,10 +204,10 @@ namespace Brarovo.Front.Api.PaymentSenseHospitalityPlugin
         private void Payment(MessageBase data, IOperationService operations, out bool pay_order)
         {
             PluginContext.Log.Info("Adding payment");
-            var amont = data.@params.amountBase ?? 0;
+            var amount = data.@params.amountBase ?? 0;
             var waiterid = data.@params.waiterId;
             pay_order = false;
-            if (amont > 0)
+            if (amount > 0)
             {
 
                 var table = data.@params.tableId.Contains("(")
@@ -237,7 +237,7 @@ namespace Brarovo.Front.Api.PaymentSenseHospitalityPlugin
                 }
                 else
                 {
-                    var paymentItem = operations.AddExternalPaymentItem((decimal)amont / 100,
+                    var paymentItem = operations.AddExternalPaymentItem((decimal)amount / 100,
                            false, null, null, payment_type, operations.GetOrderById(order.Id),
                           operations.AuthenticateByPin(waiterid), null);
                     operations.ProcessPrepay(operations.GetOrderById(order.Id)
