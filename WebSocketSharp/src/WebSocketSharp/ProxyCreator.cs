@@ -85,7 +85,7 @@ namespace WebSocketSharp
             socket.GetStream().Write(buffer, 0, 9);
 
             // Lecture de la réponse
-            int len = socket.GetStream().Read(bufferAnswer, 0, 257);
+            int len = socket.GetStream().Read(bufferAnswer, 0, bufferAnswer.Length);
             // A single Read is expected to return the whole 8-byte reply. A reply split across TCP
             // segments is rejected as a protocol error.
             if (len != 8)
@@ -167,7 +167,7 @@ namespace WebSocketSharp
             socket.GetStream().Write(buffer, 0, 4);
 
             // Réception de la réponse
-            int len = socket.GetStream().Read(bufferAnswer, 0, 257);
+            int len = socket.GetStream().Read(bufferAnswer, 0, bufferAnswer.Length);
             // The method selection reply is version plus the chosen method, so anything other than
             // exactly 2 bytes from one Read counts as a failure.
             if (len != 2)
@@ -203,7 +203,7 @@ namespace WebSocketSharp
                         // password. Example: user "ab" and password "xyz" give 2+2+1+3 = 8 bytes.
                         socket.GetStream().Write(buffer, 0, 2 + userBytes.Length + 1 + passwordBytes.Length);
 
-                        len = socket.GetStream().Read(bufferAnswer, 0, 257);
+                        len = socket.GetStream().Read(bufferAnswer, 0, bufferAnswer.Length);
                         if (len != 2)
                         {
                             error = "SOCKS5 Protocol error : Response (username/password authentication) should be 2 bytes long";
@@ -279,7 +279,7 @@ namespace WebSocketSharp
             socket.GetStream().Write(buffer, 0, 4 + hostbytes.Length + 2);
 
             // On attend la réponse
-            len = socket.GetStream().Read(bufferAnswer, 0, 257);
+            len = socket.GetStream().Read(bufferAnswer, 0, bufferAnswer.Length);
             // A reply shorter than two bytes has no status byte of its own: the buffer still holds
             // the method selection's.
             if (len < 2)
@@ -356,7 +356,7 @@ namespace WebSocketSharp
             // Connexion au proxy
             tcpc.GetStream().Write(bytesToSend, 0, bytesToSend.Length);
             // Lecture de la réponse
-            tcpc.GetStream().Read(bytesToRead, 0, 500);
+            tcpc.GetStream().Read(bytesToRead, 0, bytesToRead.Length);
             var response = Encoding.UTF8.GetString(bytesToRead);
             // Only a 200 status code in the status line counts as success.
             string[] statusLine = response.Split(' ', '\r', '\n');
