@@ -145,7 +145,7 @@ namespace WebSocketSharp.Bandwidth
             // Example: 2000 ms for 4000 bytes is 0.5 ms per byte, which gives 2000 B/s. A total
             // time of 0 gives no rate, so the last one stays.
             if (actualMillisecondsPerByte > 0)
-                BandwidthView.Instance.ActualDownloadBytesPerSecond = (long)((double)1000 / actualMillisecondsPerByte);
+                BandwidthView.Instance.ActualDownloadBytesPerSecond = (long)(1000 / actualMillisecondsPerByte);
         }
 
         private void CalculateUploadAvg()
@@ -177,7 +177,7 @@ namespace WebSocketSharp.Bandwidth
             // The upload rate is derived the same way as the download rate, and is not changed
             // when the total time is 0.
             if (actualMillisecondsPerByte > 0)
-                BandwidthView.Instance.ActualUploadBytesPerSecond = (long)((double)1000 / actualMillisecondsPerByte);
+                BandwidthView.Instance.ActualUploadBytesPerSecond = (long)(1000 / actualMillisecondsPerByte);
         }
 
         /// <summary>
