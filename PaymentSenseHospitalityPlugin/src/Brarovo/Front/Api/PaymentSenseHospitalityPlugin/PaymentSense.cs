@@ -356,12 +356,11 @@ namespace Brarovo.Front.Api.PaymentSenseHospitalityPlugin
                 return;
             }
 
-            var s = e.Data;
             if (!e.IsText)
             {
                 return;
             }
-            var data = JsonConvert.DeserializeObject<MessageBase>(s);
+            var data = JsonConvert.DeserializeObject<MessageBase>(e.Data);
             PluginContext.Log.Info("Answer: " + data.method + " (" + data.id + ")");
             if (data.error != null)
             {
